@@ -41,7 +41,7 @@ namespace Rhetos.ElasticSearch
             return listMethodForType.Invoke(null, new object[] { items });
         }
 
-        public static object DeserializeFilter(string filterJson)
+        public static object DeserializeFilter(this string filterJson)
         {
             return JsonConvert.DeserializeObject(filterJson, JsonSerializerSettings);
         }

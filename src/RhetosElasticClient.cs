@@ -202,16 +202,18 @@ namespace Rhetos.ElasticSearch
 
 			var sessionId = Guid.NewGuid();
 
-			// Claims up to batchSize unclaimed rows for this session, oldest Timestamp first with
-			// ID as tie-break, so a second run with another session id picks a different set. A
-			// row stays claimed until the final delete or until it is reset after a failed index.
+			// Claims up to batchSize unclaimed rows of the queue source for this session, by the
+			// order override, else by the queue order and then oldest Timestamp first with ID as
+			// tie-break, so a second run with another session id picks a different set. A row
+			// stays claimed until the final delete or until it is reset after a failed index.
+			string orderBy = indexInfo.OrderOverride ?? (indexInfo.Order != null ? indexInfo.Order + ", " : "") + "Timestamp, ID";
 			string updateSql = $@"
 				DECLARE @sessionid uniqueidentifier = '{sessionId}';
 				UPDATE {indexInfo.Queue}
 				SET
 					Handle = @sessionid
 				WHERE 
-					ID IN (SELECT TOP {batchSize} ID FROM {indexInfo.Queue} WHERE Handle IS NULL ORDER BY Timestamp, ID)";
+					ID IN (SELECT TOP {batchSize} ID FROM {indexInfo.QueueSource ?? indexInfo.Queue} WHERE Handle IS NULL ORDER BY {orderBy})";
 
 			// Without this claim step the query below would find no rows, since it selects items
 			// by the new session id only.

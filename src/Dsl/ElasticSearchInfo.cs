@@ -128,7 +128,7 @@ namespace Rhetos.ElasticSearch.Dsl
 
 			return @$"(parameter, repository, userInfo) =>
 			{{
-				var query = new Rhetos.ElasticSearch.ElasticQuery<{conceptInfo.ElasticIndex.Module}.{conceptInfo.ElasticIndex.Name}>();
+				var query = new Rhetos.ElasticSearch.ElasticQuery<{conceptInfo.ElasticIndex.Module.Name}.{conceptInfo.ElasticIndex.Name}>();
 				var emptyResult = new {returnType.FullName} {{ Data = new List<{conceptInfo.DataStructure.FullName}>(), Total = 0 }};
 
 				{ElasticSearchInfo.PrepareElasticQueryTag.Evaluate(searchFunction)}		

@@ -67,4 +67,33 @@ namespace Rhetos.ElasticSearch.Dsl
 			return toAdd;
 		}
 	}
+
+	[Export(typeof(IConceptMacro))]
+	public class ElasticWhereAnyMacro : ElasticWhereBaseMacro<ElasticWhereAnyInfo>
+	{
+		protected override IEnumerable<IConceptInfo> CreateFilterConcepts(PropertyInfo property, FunctionDataStructureInfo functionPrototype, ElasticWhereAnyInfo conceptInfo, IDslModel existingConcepts)
+		{
+			// Example: reference "Author" adds a Guid list parameter named "AuthorIDList" that filters
+			// the field AuthorID.
+			var filterTerms = property.Name + "IDList";
+			var field = property.ResolvePropertyInfo().Name;
+
+			return new IConceptInfo[]
+			{
+				new ListOfInfo
+				{
+					DataStructure = functionPrototype,
+					PropertyType = "Guid",
+					Name = filterTerms
+				},
+				new ElasticSearchByPropertyInfo
+				{
+					SearchFunction = functionPrototype,
+					WherePart = $@"if (parameter.{filterTerms} != null && parameter.{filterTerms}.Any())
+					query.Where(q => q.WhereAny(f => f.{field}, parameter.{filterTerms}));
+				"
+				}
+			};
+		}
+	}
 }
