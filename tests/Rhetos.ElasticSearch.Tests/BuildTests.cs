@@ -13,7 +13,7 @@ namespace Rhetos.ElasticSearch.Tests
 {
     public class BuildTests
     {
-        private static RhetosBuild Build => DemoApplication.Build;
+        private static RhetosBuild Build => TestApplication.Demo;
 
         private static string Render(CsTag<DataStructureInfo> tag, string name) =>
             Build.CodeBuilder.Render(tag.Evaluate(new DataStructureInfo { Module = new ModuleInfo { Name = "Demo" }, Name = name }));
@@ -85,7 +85,7 @@ namespace Rhetos.ElasticSearch.Tests
         {
             var concepts = DemoModel.Concepts();
             concepts.AddRange(extraConcepts(concepts, concepts.OfType<ElasticIndexInfo>().Single()));
-            RhetosBuild.Run(concepts, typeof(RhetosElasticClient).Assembly);
+            TestApplication.Build(concepts);
         }
 
         [Fact]
