@@ -50,8 +50,8 @@ namespace Rhetos.ElasticSearch.Dsl
 
 		public void CheckSemantics(IDslModel existingConcepts)
 		{
-			var property = existingConcepts.FindByType<PropertyInfo>().Single(x => x.DataStructure == BrowseTakeProperty.Browse && x.Name == BrowseTakeProperty.Name);
-			if (!GetAllowedTypes().Any(x => x.IsInstanceOfType(property)))
+			// The model has resolved Dependency_Property to the browse's property of this name.
+			if (!GetAllowedTypes().Any(x => x.IsInstanceOfType(Dependency_Property)))
 				throw new DslSyntaxException($"{GetType().Name} cannot be used on property {BrowseTakeProperty.Browse.FullName}.{BrowseTakeProperty.Name}. Allowed property types: {string.Join(", ", GetAllowedTypes().Select(x => x.Name))}.");
 		}
 	}
