@@ -222,19 +222,21 @@ static class Search
         };
     }
 
-    /// <summary>Whitespace-separated terms and quoted phrases; a trailing * makes a prefix; no field:term syntax.</summary>
+    /// <summary>Whitespace-separated terms and quoted phrases; a trailing * makes a prefix; a leading unescaped name: searches that field alone.</summary>
     static Func<Doc, double?> QueryString(Index ix, JsonObject a)
     {
         bool and = Str(a["default_operator"])?.ToLowerInvariant() == "and";
         var fields = a["fields"] is JsonArray fa ? fa.Select(x => Field.Resolve(ix, Str(x).Split('^')[0])).ToList()
             : Leaves(ix.Properties, "").Select(n => Field.Resolve(ix, n)).Where(f => f.Type is "text" or "keyword" or "icu_collation_keyword").ToList();
         var clauses = new List<Func<Doc, bool>>();
-        foreach (Match m in Regex.Matches(Str(a["query"]) ?? throw Bad("[query_string] requires a query"), @"""((?:\\.|[^""\\])*)""|(?:\\.|[^\s""\\])+"))
+        foreach (Match m in Regex.Matches(Str(a["query"]) ?? throw Bad("[query_string] requires a query"), @"(?:([^\s""\\:]+):)?(?:""((?:\\.|[^""\\])*)""|((?:\\.|[^\s""\\])+))"))
         {
-            bool phrase = m.Groups[1].Success, prefix = !phrase && Regex.IsMatch(m.Value, @"(?<!\\)\*$");
-            string term = Regex.Replace(phrase ? m.Groups[1].Value : prefix ? m.Value[..^1] : m.Value, @"\\(.)", "$1");
-            var perField = fields.Select(f => Clause(ix, f, term, phrase, prefix, and)).Where(c => c != null).ToList();
-            if (perField.Count > 0)
+            bool phrase = m.Groups[2].Success, prefix = !phrase && Regex.IsMatch(m.Groups[3].Value, @"(?<!\\)\*$");
+            string term = Regex.Replace(phrase ? m.Groups[2].Value : prefix ? m.Groups[3].Value[..^1] : m.Groups[3].Value, @"\\(.)", "$1");
+            var named = m.Groups[1].Success ? Field.Resolve(ix, m.Groups[1].Value) : null;
+            var perField = (named != null ? [named] : fields).Select(f => Clause(ix, f, term, phrase, prefix, and)).Where(c => c != null).ToList();
+            // An unknown named field matches nothing.
+            if (perField.Count > 0 || named is { Def: null })
                 clauses.Add(d => perField.Any(c => c(d)));
         }
         return d => clauses.Count(c => c(d)) is var n && n > 0 && (!and || n == clauses.Count) ? n : null;

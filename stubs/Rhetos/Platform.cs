@@ -113,6 +113,18 @@ namespace Rhetos.Utilities
         public static explicit operator string(ConnectionString connectionString) => connectionString._value;
     }
 
+    public static class Graph
+    {
+        /// <summary>
+        /// Sorts the list in place by the position of each item's key in the given order.
+        /// </summary>
+        public static void SortByGivenOrder<T, TKey>(List<T> list, IEnumerable<TKey> order, Func<T, TKey> key)
+        {
+            var positions = order.Distinct().Select((orderKey, position) => (orderKey, position)).ToDictionary(item => item.orderKey, item => item.position);
+            list.Sort((a, b) => positions[key(a)].CompareTo(positions[key(b)]));
+        }
+    }
+
     public interface ISqlExecuter
     {
         void ExecuteSql(IEnumerable<string> commands);
@@ -202,6 +214,14 @@ namespace Rhetos.Dom.DefaultConcepts
         Guid ID { get; set; }
     }
 
+    public static class QueryableExtensions
+    {
+        /// <summary>
+        /// The rows as plain objects; the stand-in's rows already are the generated classes.
+        /// </summary>
+        public static IQueryable<T> ToSimple<T>(this IQueryable<T> query) => query;
+    }
+
     public class FilterAll
     {
     }
@@ -267,6 +287,8 @@ namespace Rhetos.Dom.DefaultConcepts
                 _ => throw new FrameworkException($"The stand-in repository does not filter by {filter.GetType()}."),
             };
         }
+
+        public IQueryable<T> Query() => All();
 
         public IQueryable<T> Query(Expression<Func<T, bool>> filter) => All().Where(filter);
 

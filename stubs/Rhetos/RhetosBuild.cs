@@ -142,6 +142,7 @@ namespace Rhetos
                     generator.GenerateCode(concept, CodeBuilder);
             }
 
+            var modules = FindByType<DataStructureInfo>().GroupBy(dataStructure => dataStructure.Module.Name).ToList();
             var code = new StringBuilder($@"using Autofac;
 using Rhetos.Dom.DefaultConcepts;
 using System;
@@ -159,11 +160,38 @@ namespace Common
             {DomInitializationCodeGenerator.CommonAutofacConfigurationMembers}
         }}
     }}
+
+    {RepositoryClassCode("DomRepository", modules.Select(module => $"global::{module.Key}._ModuleRepository {module.Key} => new global::{module.Key}._ModuleRepository(_repositories)"))}
+}}
+");
+            foreach (var module in modules)
+                code.Append($@"
+namespace {module.Key}
+{{
+    {RepositoryClassCode("_ModuleRepository", module.Select(d => $"GenericRepository<global::{d.FullName}> {d.Name} => _repositories.GetGenericRepository<global::{d.FullName}>(\"{d.FullName}\")"))}
 }}
 ");
             foreach (var dataStructure in FindByType<DataStructureInfo>())
                 code.Append(DataStructureCode(dataStructure));
             GeneratedCode = CodeBuilder.Render(code.ToString());
+        }
+
+        /// <summary>
+        /// The application's repository that the scripts get: DomRepository has a member per module, and a module's
+        /// _ModuleRepository a member per data structure, whose Query() gives that data structure's rows.
+        /// </summary>
+        private static string RepositoryClassCode(string className, IEnumerable<string> members)
+        {
+            return $@"public class {className}
+    {{
+        private readonly GenericRepositories _repositories;
+
+        public {className}(GenericRepositories repositories)
+        {{
+            _repositories = repositories;
+        }}
+{string.Concat(members.Select(member => $"\n        public {member};"))}
+    }}";
         }
 
         private static string CsName(string assemblyQualifiedName) => "global::" + Type.GetType(assemblyQualifiedName, true).FullName.Replace('+', '.');
@@ -204,7 +232,8 @@ namespace {dataStructure.Module.Name}
         }
 
         /// <summary>
-        /// The repository of a function or an action: its RepositoryUses as fields, and Execute that runs its Script.
+        /// The repository of a function or an action: the DomRepository and its RepositoryUses as fields, and Execute that
+        /// runs its Script with the DomRepository as the script's repository.
         /// </summary>
         private string RepositoryCode(DataStructureInfo dataStructure)
         {
@@ -212,18 +241,20 @@ namespace {dataStructure.Module.Name}
             var execute = dataStructure is FunctionDataStructureInfo function
                 ? $@"public global::{function.ReturnType.FullName} Execute({dataStructure.Name} item)
         {{
-            Func<{dataStructure.Name}, object, object, global::{function.ReturnType.FullName}> script = {function.Script};
-            return script(item, null, null);"
+            Func<{dataStructure.Name}, global::Common.DomRepository, object, global::{function.ReturnType.FullName}> script = {function.Script};
+            return script(item, _domRepository, null);"
                 : $@"public void Execute({dataStructure.Name} item)
         {{
-            Action<{dataStructure.Name}, object, object> script = {((ActionInfo)dataStructure).Script};
-            script(item, null, null);";
+            Action<{dataStructure.Name}, global::Common.DomRepository, object> script = {((ActionInfo)dataStructure).Script};
+            script(item, _domRepository, null);";
             return $@"
     public class {dataStructure.Name}_Repository
     {{
+        private readonly global::Common.DomRepository _domRepository;
 {string.Concat(uses.Select(u => $"        private readonly {CsName(u.PropertyType)} {u.PropertyName};\n"))}
-        public {dataStructure.Name}_Repository({string.Join(", ", uses.Select(u => $"{CsName(u.PropertyType)} {u.PropertyName}"))})
+        public {dataStructure.Name}_Repository({string.Join(", ", uses.Select(u => $"{CsName(u.PropertyType)} {u.PropertyName}").Prepend("global::Common.DomRepository domRepository"))})
         {{
+            _domRepository = domRepository;
 {string.Concat(uses.Select(u => $"            this.{u.PropertyName} = {u.PropertyName};\n"))}        }}
 
         {execute}
@@ -264,7 +295,7 @@ namespace {dataStructure.Module.Name}
             builder.RegisterType<InMemorySqlExecuter>().As<ISqlExecuter>().SingleInstance();
             RegisterPluginModules(builder);
             builder.RegisterAssemblyModules(Assembly);
-            builder.RegisterTypes(Assembly.GetTypes().Where(type => type.Name.EndsWith("_Repository")).ToArray());
+            builder.RegisterTypes(Assembly.GetTypes().Where(type => type.Name.EndsWith("_Repository")).Append(Assembly.GetType("Common.DomRepository")).ToArray());
             var host = new RhetosServiceCollectionBuilder();
             configureHost(host);
             host.Configure(builder);

@@ -6,6 +6,7 @@ using Rhetos.ElasticSearch.Dsl;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace Rhetos.ElasticSearch.Tests
@@ -119,6 +120,41 @@ namespace Rhetos.ElasticSearch.Tests
             _app.Client.IndexItems(Index, _ids);
             Assert.Equal("4: Emma, The Hobbit, The Lord of the Rings, Persuasion", Search(new { }));
             Assert.Equal("4: Emma, The Hobbit", Search(new { Sort = "Pages desc", Skip = 1, Take = 2 }));
+        }
+
+        [Fact]
+        public void SearchOnSourceEntityReloadsItsRowsInIndexOrder()
+        {
+            var concepts = DemoModel.Concepts();
+            var index = concepts.OfType<ElasticIndexInfo>().Single();
+            concepts.Add(new ElasticSearchInfo { DataStructure = index.Source, ElasticIndex = index });
+            var test = new RunTimeTests(TestApplication.Start(TestApplication.Build(concepts)));
+            test._app.Client.IndexItems(Index, test._ids);
+            // Emma is indexed but is not a Demo.Book row.
+            test._app.Insert("Demo.Book", new[] { 0, 3, 1 }.Select(i => (object)new { ID = test._ids[i] }).ToArray());
+
+            var result = test._app.Execute("Demo.BookElasticSearch", new { Sort = "Pages desc" });
+            Assert.Equal(4, (int)result.Total);
+            Assert.Equal(new[] { test._ids[1], test._ids[0], test._ids[3] }, ((IEnumerable<dynamic>)result.Data).Select(book => (Guid)book.ID));
+        }
+
+        /// <summary>
+        /// The titles that a raw query string over all fields of the index finds, sorted by Pages.
+        /// </summary>
+        private string QueryString<TIndex>(string queryString) where TIndex : class =>
+            string.Join(", ", _app.Client.Search(new ElasticQuery<TIndex>().Where(q => q.QueryString(queryString)).Sort("Pages")).Data.Select(item => (string)((dynamic)item).Title));
+
+        [Fact]
+        public void QueryStringSearchesTheFieldNamedBeforeAClause()
+        {
+            _app.Client.IndexItems(Index, _ids);
+            var search = GetType().GetMethod(nameof(QueryString), BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(_app.Build.Assembly.GetType(Index));
+            string Find(string queryString) => (string)search.Invoke(this, new object[] { queryString });
+
+            Assert.Equal("The Hobbit, The Lord of the Rings", Find("code:12*"));
+            Assert.Equal("The Lord of the Rings", Find("title:\"of the\""));
+            Assert.Equal("", Find("title:12*"));
+            Assert.Equal("", Find("title:hobbit missing:hobbit"));
         }
 
         private class Book
