@@ -8,12 +8,12 @@ namespace Rhetos.ElasticSearch
     {
         public static void ThrowIfResponseError(this ResponseBase response)
         {
-            if (response.ServerError == null)
+            if (response.IsValid)
                 return;
 
-            // Only server errors throw here. Responses that fail without a server error pass
-            // silently.
-            throw new FrameworkException(response.ServerError.Error.Reason);
+            // A response that fails without a server error, such as a connection error or a
+            // timeout, throws with the message of its exception.
+            throw new FrameworkException(response.ServerError?.Error.Reason ?? response.OriginalException?.Message);
         }
 
         public static PropertyInfo ResolvePropertyInfo(this PropertyInfo info)

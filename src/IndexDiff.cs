@@ -38,7 +38,7 @@ namespace Rhetos.ElasticSearch
                 compare.PropertyName = propertyInfo.Name;
                 compare.DatabaseValue = databaseValue;
                 compare.ElasticValue = elasticValue;
-                compare.AreEqual = elasticObject == null || databaseValue == elasticValue;
+                compare.AreEqual = databaseValue == elasticValue;
 
                 comparedValues.Add(compare);
             }

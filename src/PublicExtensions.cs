@@ -25,7 +25,7 @@ namespace Rhetos.ElasticSearch
 
         private static object TryMaterializeEnumerable(object items)
         {
-            if (items is IList)
+            if (items == null || items is IList || items is string)
                 return items;
 
             var iface = items.GetType().GetInterface("IEnumerable`1");

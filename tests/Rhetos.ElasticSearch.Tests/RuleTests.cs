@@ -13,6 +13,7 @@ namespace Rhetos.ElasticSearch.Tests
         [InlineData("ab \"c d", "ab* \"c d\"")]
         [InlineData("12/3 a:b", @"12\/3* a\:b*")]
         [InlineData(@"a\+b", @"a\\\+b*")]
+        [InlineData("(a~ b", @"\(a\~* b*")]
         [InlineData(" ", " ")]
         public void QueryStringEscapesOperatorsAndMakesPrefixesAndPhrases(string text, string queryString)
         {

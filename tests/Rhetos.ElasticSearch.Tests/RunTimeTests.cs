@@ -66,6 +66,9 @@ namespace Rhetos.ElasticSearch.Tests
             _app.Execute("ElasticSearch.ElasticIndexItems", new { IndexName = Index, FilterObjectJson = filter });
             Assert.Equal("1: Emma", Search(new { }));
             Assert.DoesNotContain(_ids[2], Queued());
+            // A text value stays text, and a null value stays null.
+            Assert.Equal("Emma", ((FilterCriteria)PublicExtensions.SerializeFilter(new FilterCriteria { Property = "Title", Operation = "equals", Value = "Emma" }).DeserializeFilter()).Value);
+            Assert.Null(((FilterCriteria)PublicExtensions.SerializeFilter(new FilterCriteria { Property = "Code", Operation = "equals" }).DeserializeFilter()).Value);
         }
 
         [Fact]
@@ -174,10 +177,12 @@ namespace Rhetos.ElasticSearch.Tests
         [Fact]
         public void CompareElasticValuesShowsPropertiesChangedSinceIndexing()
         {
-            _app.Client.IndexItems(Index, _ids);
+            _app.Client.IndexItems(Index, _ids.Take(3));
             _sample.Books[0].GetType().GetProperty("Pages").SetValue(_sample.Books[0], 320);
             var differences = _app.Client.CompareElasticValues(Index, _ids[0]).Where(value => value.AreEqual != true);
             Assert.Equal(new[] { "Pages 320 310" }, differences.Select(value => $"{value.PropertyName} {value.DatabaseValue} {value.ElasticValue}"));
+            // A book missing from the index differs in every property.
+            Assert.DoesNotContain(_app.Client.CompareElasticValues(Index, _ids[3]), value => value.AreEqual == true);
         }
 
         [Fact]

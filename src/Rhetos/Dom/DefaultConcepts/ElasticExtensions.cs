@@ -114,7 +114,7 @@ namespace Rhetos.Dom.DefaultConcepts
             {
                 // Query string operators are escaped with a backslash, and the backslash comes
                 // first so the escapes added later are not escaped again.
-                value = "\\+-=&|!{}[]^:/".Aggregate(value, (current, specialCharacter) => current.Replace(specialCharacter.ToString(), $@"\{specialCharacter}"));
+                value = "\\+-=&|!(){}[]^~:/".Aggregate(value, (current, specialCharacter) => current.Replace(specialCharacter.ToString(), $@"\{specialCharacter}"));
                 var count = value.Count(x => x == '"');
                 // An odd number of quotes gets a closing quote, so the phrase split below always
                 // sees pairs.
