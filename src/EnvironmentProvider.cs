@@ -26,10 +26,10 @@ namespace Rhetos.ElasticSearch
                 string hostname = localhostNames.Contains(sqlBuilder.DataSource.ToLower()) ? System.Environment.MachineName : sqlBuilder.DataSource;
 
                 Environment = (hostname + "." + sqlBuilder.InitialCatalog).Trim();
-                const string invalidPathChars = "\\/*?\"<>|,#+ ";
+                const string invalidIndexNameChars = "\\/*?\"<>|,#+ ";
                 // Characters that are not allowed in index names become dashes.
-                foreach (char invalidPathChar in invalidPathChars)
-                    Environment = Environment.Replace(invalidPathChar, '-');
+                foreach (char invalidIndexNameChar in invalidIndexNameChars)
+                    Environment = Environment.Replace(invalidIndexNameChar, '-');
                 // Leading characters that an index name may not start with are removed,
                 // repeatedly.
                 while ("-_+".Any(x => Environment.StartsWith(x.ToString()))) // Removal of prefix ('-' is the valid chars)

@@ -12,8 +12,8 @@ namespace Rhetos.ElasticSearch
             if (value == null)
                 return string.Empty;
 
-            if (value is decimal doubleValue)
-                return doubleValue.ToString("G29");
+            if (value is decimal decimalValue)
+                return decimalValue.ToString("G29");
 
             return value.ToString().ToLower();
         }

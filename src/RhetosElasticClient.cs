@@ -418,8 +418,8 @@ namespace Rhetos.ElasticSearch
 
 			// GetElasticItem requires T to be a class and an IEntity, so the data source type has
 			// to meet both constraints or the generic call fails.
-			MethodInfo fakeMethod = GetType().GetMethod(nameof(GetElasticItem), BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(sourceType);
-			object indexedItem = fakeMethod.InvokeEx(this, new object[] { itemId });
+			MethodInfo genericMethod = GetType().GetMethod(nameof(GetElasticItem), BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(sourceType);
+			object indexedItem = genericMethod.InvokeEx(this, new object[] { itemId });
 
 			return IndexDiff.GetDifferences(currentItem, indexedItem, () => (IComparedValue)Activator.CreateInstance(comparedValueType));
 		}

@@ -33,12 +33,12 @@ namespace Rhetos.ElasticSearch.Dsl
 			if (filterParser is not IFilterParser)
 				return toAdd;
 
-			var elastics = existingConcepts.FindByType<ElasticSearchInfo>()
+			var elasticSearches = existingConcepts.FindByType<ElasticSearchInfo>()
 				.Where(x => x.ElasticIndex == conceptInfo.BrowseTakeProperty.Browse);
 
-			foreach(var elastic in elastics)
+			foreach(var elasticSearch in elasticSearches)
 			{
-				var searchFunctionPrototype = elastic.SearchFunctionPrototype();
+				var searchFunctionPrototype = elasticSearch.SearchFunctionPrototype();
 
 				// Null when no filter parameter with this name was added to the search function;
 				// such functions are skipped.
