@@ -24,8 +24,6 @@ namespace Rhetos.ElasticSearch.Dom
 		public const string ElasticIndexInfoItemTag = "/*ElasticIndexInfoItemTag*/";
 		public void GenerateCode(IConceptInfo conceptInfo, ICodeBuilder codeBuilder)
 		{
-			var info = (InitializationConcept)conceptInfo;
-
 			codeBuilder.InsertCode(Code(), DomInitializationCodeGenerator.CommonNamespaceMembers);
 			// Registered as a single instance, so the index dictionary is built once per
 			// container.

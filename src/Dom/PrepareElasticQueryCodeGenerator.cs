@@ -20,7 +20,6 @@ namespace Rhetos.ElasticSearch.Dom
 
 		private static string Code(PrepareElasticQueryInfo info)
 		{
-			var comment = info.Name.Replace(' ', '_');
 			// Name is emitted as a line comment, so it must not contain line breaks. Query is
 			// inserted verbatim as code.
 			return $@"//{info.Name}
