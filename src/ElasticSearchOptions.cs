@@ -20,11 +20,11 @@ namespace Rhetos.ElasticSearch
         public int IndexElasticBatchSize { get; set; } = 10000;
         public int NumberOfShards { get; set; } = 0;
         public int NumberOfReplicas { get; set; } = 0;
-        public string PatternAnalyzerDataRegex { get; set; } = @"\d\w*([/\-,\.]\d\w*)+|\w+";
+        public string PatternAnalyzerDataRegex { get; set; } = PatternLowerCaseAnalyzer.DefaultRegexPattern;
         /// <summary>
         /// Both regexes match DefaultRegexPattern by default. The index side and the search side
         /// should stay in step, or searches may fail to match the tokens in the index.
         /// </summary>
-        public string PatternAnalyzerFilterRegex { get; set; } = @"\d\w*([/\-,\.]\d\w*)+|\w+";
+        public string PatternAnalyzerFilterRegex { get; set; } = PatternLowerCaseAnalyzer.DefaultRegexPattern;
     }
 }

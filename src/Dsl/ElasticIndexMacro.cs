@@ -78,7 +78,7 @@ namespace Rhetos.ElasticSearch.Dsl
 			toAdd.Add(new GuidPropertyInfo
 			{
 				DataStructure = queueEntity,
-				Name = "Handle",
+				Name = nameof(IElasticQueueItem.Handle),
 			});
 
 			var timestampProperty = new DateTimePropertyInfo
